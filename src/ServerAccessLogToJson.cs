@@ -31,10 +31,10 @@ namespace DataConverter
                         // "x.log.json".
                         var jsonPath = jsonFileInfo.FullName + ".json";
 
-                        // The source is deleted before the JSON is written, so a failed write
-                        // loses that file's data, and the empty catch hides the failure.
-                        File.Delete(path);
+                        // The JSON is written before the source is deleted, so a failed write
+                        // keeps the source, and the empty catch hides the failure.
                         File.WriteAllText(jsonPath, stringJson);
+                        File.Delete(path);
                     }
                     catch (Exception)
                     {
@@ -44,9 +44,9 @@ namespace DataConverter
 
                 // The flag file is written even when no file converted; its existence check keeps
                 // it at one "Delete".
-                if (!File.Exists(dirPath + @"\DeleteFlag.txt"))
+                if (!File.Exists(Path.Combine(dirPath, "DeleteFlag.txt")))
                 {
-                    File.AppendAllText(dirPath + @"\DeleteFlag.txt", "Delete");
+                    File.AppendAllText(Path.Combine(dirPath, "DeleteFlag.txt"), "Delete");
                 }
             }
         }
@@ -103,9 +103,9 @@ namespace DataConverter
                 writer.WritePropertyName("bucketName");
                 writer.WriteValue(fields[1]);
                 writer.WritePropertyName("requestURI");
-                writer.WriteValue(fields[9]);
-                writer.WritePropertyName("HTTP status");
                 writer.WriteValue(fields[8]);
+                writer.WritePropertyName("HTTP status");
+                writer.WriteValue(fields[9]);
                 writer.WritePropertyName("errorCode");
                 writer.WriteValue(fields[10]);
                 writer.WritePropertyName("Bytes Sent");

@@ -44,10 +44,28 @@ namespace DataConverter.Tests
             Assert.Equal("REST.GET.VERSIONING", (string)records[0]["eventName"]);
             Assert.Equal("192.0.2.3", (string)records[0]["sourceIPAddress"]);
             Assert.Equal("2019-02-06T00:00:38Z", (string)records[0]["eventTime"]);
+            Assert.Equal("GET /bucket1?versioning HTTP/1.1", (string)records[0]["requestParameters"]["requestURI"]);
+            Assert.Equal("200", (string)records[0]["requestParameters"]["HTTP status"]);
             Assert.Equal("bucket2", (string)records[1]["requestParameters"]["bucketName"]);
             Assert.Equal("NoSuchKey", (string)records[1]["requestParameters"]["errorCode"]);
             Assert.Equal("2019-02-06T10:45:10Z", (string)records[1]["eventTime"]);
             Assert.False(File.Exists(Path.Combine(dirPath, "x.log")));
+            Assert.Equal("Delete", File.ReadAllText(Path.Combine(dirPath, "DeleteFlag.txt")));
+        }
+
+        [Fact]
+        public void KeepsTheSourceWhenItsJsonCannotBeWrittenAndGoesOn()
+        {
+            var dirPath = Directory.CreateTempSubdirectory().FullName;
+            var line = LogLine("bucket1", "06/Feb/2019:00:00:38 +0000", "alice", "REST.GET.OBJECT", "GET /bucket1/key HTTP/1.1", "200", "-");
+            File.WriteAllText(Path.Combine(dirPath, "b.log"), line);
+            Directory.CreateDirectory(Path.Combine(dirPath, "b.log.json"));
+            File.WriteAllText(Path.Combine(dirPath, "c.log"), line);
+
+            new ServerAccessLogToJson().ConvertData(dirPath);
+
+            Assert.True(File.Exists(Path.Combine(dirPath, "b.log")));
+            Assert.Single(ReadRecords(Path.Combine(dirPath, "c.log.json")));
         }
 
         [Fact]
