@@ -141,7 +141,7 @@ namespace DataConverter
                     eventTime = outputDateTime;
                 // The trailing Z holds only because the parse used AdjustToUniversal or the
                 // fallback is UtcNow.
-                dateTimeStr = eventTime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                dateTimeStr = eventTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
                 writer.WritePropertyName("eventTime");
                 writer.WriteValue(dateTimeStr);

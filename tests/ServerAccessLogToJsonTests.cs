@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -31,6 +32,8 @@ namespace DataConverter.Tests
         [Fact]
         public void ConvertsEachFullLineToARecordAndDeletesTheSource()
         {
+            // A culture with another calendar must not change the written time.
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
             var dirPath = ConvertFolder(
                 LogLine("bucket1", "06/Feb/2019:00:00:38 +0000", "alice", "REST.GET.VERSIONING", "GET /bucket1?versioning HTTP/1.1", "200", "-"),
                 "",
