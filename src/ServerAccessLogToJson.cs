@@ -69,11 +69,7 @@ namespace DataConverter
             jsonWriter.WriteEndArray();
             jsonWriter.WriteEndObject();
 
-            // The writer's root token is the object begun above, so this cast holds.
-            var jObject = (JObject)jsonWriter.Token;
-            var resultJsonString = jObject.ToString();
-
-            return resultJsonString;
+            return jsonWriter.Token.ToString();
         }
 
         private string[] ParseEvent(string text)
@@ -93,7 +89,7 @@ namespace DataConverter
         {
             // Lines with 15 or fewer fields, including blank lines, write no record, because index
             // 15 is the highest one read.
-            if (fields.Count() > 15)
+            if (fields.Length > 15)
             {
                 writer.WriteStartObject();
                 writer.WritePropertyName("eventSource");
