@@ -26,10 +26,10 @@ namespace DataConverter
                     {
                         var accessLogLines = File.ReadAllLines(path);
                         var stringJson = ConvertData(accessLogLines);
-                        var jsonFileInfo = new FileInfo(path);
+                        var sourceFileInfo = new FileInfo(path);
                         // The JSON name keeps the full original name, so "x.log" becomes
                         // "x.log.json".
-                        var jsonPath = jsonFileInfo.FullName + ".json";
+                        var jsonPath = sourceFileInfo.FullName + ".json";
 
                         // The JSON is written before the source is deleted, so a failed write
                         // keeps the source, and the empty catch hides the failure.
